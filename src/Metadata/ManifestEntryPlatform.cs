@@ -1,0 +1,7 @@
+namespace zaldeRia.Setup.Metadata
+{
+    public enum ManifestEntryPlatform
+    {
+        Any
+    }
+}

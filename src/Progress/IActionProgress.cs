@@ -1,0 +1,11 @@
+using System;
+
+namespace zaldeRia.Setup.Progress
+{
+    public interface IActionProgress : IDisposable
+    {
+        void StepWithIncrement(int incrementTicks);
+        void CompleteIfNeeded();
+        void SetIntermediate(bool isIntermediate);
+    }
+}

@@ -1,0 +1,4 @@
+namespace zaldeRia.Setup.Progress
+{
+    public delegate string StepTitleFormatter(int currentTicks, int totalTicks);
+}

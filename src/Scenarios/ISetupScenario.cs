@@ -1,0 +1,8 @@
+namespace zaldeRia.Setup.Scenarios
+{
+    public interface ISetupScenario
+    {
+        void Prepare();
+        void Run();
+    }
+}

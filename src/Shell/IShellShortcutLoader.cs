@@ -1,0 +1,7 @@
+namespace zaldeRia.Setup.Shell
+{
+    public interface IShellShortcutLoader
+    {
+        IShellShortcut Load(string path);
+    }
+}

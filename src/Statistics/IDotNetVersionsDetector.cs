@@ -1,0 +1,7 @@
+namespace zaldeRia.Setup.Statistics
+{
+    public interface IDotNetVersionsDetector
+    {
+        DotNetVersion GetLatestVersion();
+    }
+}

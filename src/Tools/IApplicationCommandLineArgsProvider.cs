@@ -1,0 +1,8 @@
+namespace zaldeRia.Setup.Tools
+{
+    public interface IApplicationCommandLineArgsProvider
+    {
+        string[] GetArgs();
+        string GetCommandLine();
+    }
+}

@@ -1,0 +1,7 @@
+namespace zaldeRia.Setup.Tools
+{
+    public interface IEnvironmentWrapper
+    {
+        string[] GetCommandLineArgs();
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace zaldeRia.Setup.ViewModel
+{
+    public interface ISetupViewModelDispatcher
+    {
+        void ExecuteAsync(Action<IProgressViewModel> action);
+    }
+}

@@ -1,0 +1,7 @@
+namespace zaldeRia.Setup.Web
+{
+    public interface ISetupWebClientFactory
+    {
+        ISetupWebClient Create(string[] installerRootUrls);
+    }
+}

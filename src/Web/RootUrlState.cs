@@ -1,0 +1,10 @@
+namespace zaldeRia.Setup.Web
+{
+    internal enum RootUrlState
+    {
+        Indeterminate,
+        Checking,
+        Bad,
+        Good
+    }
+}
