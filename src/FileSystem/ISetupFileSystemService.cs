@@ -13,9 +13,9 @@ namespace zaldeRia.Setup.FileSystem
         void CreateFolder(string path);
         void MoveFolder(string sourcePath, string targetPath, bool overwrite);
         void MoveFile(string sourcePath, string targetPath, bool overwrite, bool throwOnError);
-        void CopyFile(string sourcePath, string targetPath, bool overwrite);
-        bool DeleteFile(string path, bool throwOnError);
-        bool DeleteFolder(string path, bool recursive, bool throwOnError);
+        void CopyFile(string sourcePath, string targetPath, bool overwrite = false);
+        bool DeleteFile(string path, bool throwOnError = false);
+        bool DeleteFolder(string path, bool recursive, bool throwOnError = false);
 
         string GetOrCreateDirectory(string targetPath);
 

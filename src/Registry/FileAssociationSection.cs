@@ -60,7 +60,7 @@ namespace zaldeRia.Setup.Registry
             {
                 try
                 {
-                    using (var registryKey = Registry.CurrentUser.CreateWritableSubKey(_sectionSubKey))
+                    using (var registryKey = global::Microsoft.Win32.Registry.CurrentUser.CreateWritableSubKey(_sectionSubKey))
                     {
                         WriteInternal(registryKey);
 
@@ -79,7 +79,7 @@ namespace zaldeRia.Setup.Registry
 
         public void Remove()
         {
-            Registry.CurrentUser.DeleteSubKeyTreeSafely(_sectionSubKey);
+            global::Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTreeSafely(_sectionSubKey);
             ResetInternal();
             Exists = false;
         }
@@ -92,7 +92,7 @@ namespace zaldeRia.Setup.Registry
             {
                 try
                 {
-                    using (var registryKey = Registry.CurrentUser.OpenSubKey(_sectionSubKey))
+                    using (var registryKey = global::Microsoft.Win32.Registry.CurrentUser.OpenSubKey(_sectionSubKey))
                     {
                         Exists = ReadInternal(registryKey);
 

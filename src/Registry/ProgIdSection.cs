@@ -30,7 +30,7 @@ namespace zaldeRia.Setup.Registry
         {
             try
             {
-                using (var registryKey = Registry.CurrentUser.CreateWritableSubKey(_sectionSubKey))
+                using (var registryKey = global::Microsoft.Win32.Registry.CurrentUser.CreateWritableSubKey(_sectionSubKey))
                 {
                     if (OpenCommand != null)
                     {
@@ -61,13 +61,13 @@ namespace zaldeRia.Setup.Registry
 
         public void Remove()
         {
-            Registry.CurrentUser.DeleteSubKeyTreeSafely(_sectionSubKey);
+            global::Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTreeSafely(_sectionSubKey);
             Exists = false;
         }
 
         public void Reload()
         {
-            using (var registryKey = Registry.CurrentUser.OpenSubKey(_sectionSubKey))
+            using (var registryKey = global::Microsoft.Win32.Registry.CurrentUser.OpenSubKey(_sectionSubKey))
             {
                 ReloadInternal(registryKey);
             }

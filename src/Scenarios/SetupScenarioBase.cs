@@ -170,7 +170,7 @@ namespace zaldeRia.Setup.Scenarios
 		private void DownloadRuntimeFiles(string tempVersionFolder, string newVersionFolder, string platform, IActionProgress progress)
 		{
 			Logger.Info("Started DownloadRuntimeFiles");
-			IProductWebClient productWebClient = Context.CreateRuntimeWebClient(tempVersionFolder, platform, Engine.CancellationToken);
+			IRuntimeWebClient productWebClient = Context.CreateRuntimeWebClient(tempVersionFolder, platform, Engine.CancellationToken);
 			productWebClient.Download(Context.Manifest, progress);
 			if (!Context.FileSystem.FileOperations.TryToMoveFolder(tempVersionFolder, newVersionFolder))
 			{
@@ -210,14 +210,14 @@ namespace zaldeRia.Setup.Scenarios
 		{
 			Logger.Info("Restoring Uninstaller");
 			var sourceFilePath = Path.Combine(ProductFolderManager.GetFolderPath(_manifestVersion), "uninstall.exe");
-			Context.FileSystem.Service.MoveFile(sourceFilePath, Context.FileSystem.UninstallPath, overwrite: true, onlyChangedVersion: false);
+			Context.FileSystem.Service.MoveFile(sourceFilePath, Context.FileSystem.UninstallPath, overwrite: true, throwOnError: false);
 		}
 
 		protected void RestoreLauncher()
 		{
 			Logger.Info("Restoring Launcher");
 			var sourceFilePath = Path.Combine(ProductFolderManager.GetFolderPath(_manifestVersion), "launcher.exe");
-			Context.FileSystem.Service.MoveFile(sourceFilePath, Context.FileSystem.LauncherPath, overwrite: true, onlyChangedVersion: true);
+			Context.FileSystem.Service.MoveFile(sourceFilePath, Context.FileSystem.LauncherPath, overwrite: true, throwOnError: true);
 		}
 
 		protected void SafeRemovePreviousVersions()
@@ -242,13 +242,13 @@ namespace zaldeRia.Setup.Scenarios
 				}
 				else
 				{
-					ProductFolderManager.RemoveVersion(previousVersion, force: false);
+					ProductFolderManager.RemoveVersion(previousVersion, throwOnError: false);
 				}
 			}
 
 			foreach (var previousVersion2 in ProductFolderManager.GetExistingVersionsTemp().ToArray())
 			{
-				ProductFolderManager.RemoveVersionTemp(previousVersion2, force: false);
+				ProductFolderManager.RemoveVersionTemp(previousVersion2, throwOnError: false);
 			}
 		}
 
@@ -361,7 +361,7 @@ namespace zaldeRia.Setup.Scenarios
 						IShellShortcut shellShortcut = shellShortcutLoader.Load(item2);
 						if (shellShortcut != null && (ProductFolderManager.AnyVersionDesktopShortcutPathRegex.IsMatch(shellShortcut.Target) || ProductFolderManager.LauncherFilePath.Equals(shellShortcut.Target)))
 						{
-							Context.FileSystem.Service.DeleteFile(item2, onlyChangedVersion: true);
+							Context.FileSystem.Service.DeleteFile(item2, throwOnError: true);
 							toReturn.Add(item2);
 							ShellMethods.TryNotifyFileDeleted(item2);
 						}
@@ -383,7 +383,7 @@ namespace zaldeRia.Setup.Scenarios
 		{
 			try
 			{
-				if (Context.FileSystem.Service.ExistsFile(shortcutPath) && Context.FileSystem.Service.DeleteFile(shortcutPath, onlyChangedVersion: false))
+				if (Context.FileSystem.Service.ExistsFile(shortcutPath) && Context.FileSystem.Service.DeleteFile(shortcutPath, throwOnError: false))
 				{
 					ShellMethods.TryNotifyFileDeleted(shortcutPath);
 				}
@@ -406,7 +406,7 @@ namespace zaldeRia.Setup.Scenarios
 			{
 				try
 				{
-					Context.FileSystem.Service.MoveFile(shortcutPath, text2, overwrite: false, onlyChangedVersion: true);
+					Context.FileSystem.Service.MoveFile(shortcutPath, text2, overwrite: false, throwOnError: true);
 					ShellMethods.TryNotifyFileDeleted(shortcutPath);
 					ShellMethods.TryNotifyFileCreated(text2);
 				}
@@ -417,7 +417,7 @@ namespace zaldeRia.Setup.Scenarios
 			}
 			if (Context.FileSystem.Service.ExistsFile(text2))
 			{
-				Context.FileSystem.Service.DeleteFile(text2, onlyChangedVersion: false);
+				Context.FileSystem.Service.DeleteFile(text2, throwOnError: false);
 			}
 			new ShellLinkBuilder(text2, ProductFolderManager.LauncherFilePath)
 			{
@@ -436,7 +436,7 @@ namespace zaldeRia.Setup.Scenarios
 			{
 				try
 				{
-					Context.FileSystem.Service.MoveFile(shortcutPath, text3, overwrite: false, onlyChangedVersion: true);
+					Context.FileSystem.Service.MoveFile(shortcutPath, text3, overwrite: false, throwOnError: true);
 					ShellMethods.TryNotifyFileDeleted(shortcutPath);
 					ShellMethods.TryNotifyFileCreated(text3);
 				}
@@ -447,7 +447,7 @@ namespace zaldeRia.Setup.Scenarios
 			}
 			if (Context.FileSystem.Service.ExistsFile(text4))
 			{
-				Context.FileSystem.Service.DeleteFile(text4, onlyChangedVersion: false);
+				Context.FileSystem.Service.DeleteFile(text4, throwOnError: false);
 				ShellMethods.TryNotifyFileDeleted(text4);
 			}
 			new ShellLinkBuilder(text3, ProductFolderManager.LauncherFilePath)

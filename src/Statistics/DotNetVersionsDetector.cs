@@ -15,7 +15,7 @@ namespace zaldeRia.Setup.Statistics
             {
                 // Opens the registry key for the .NET Framework entry
                 using (var ndpKey =
-                       Registry.LocalMachine
+                       global::Microsoft.Win32.Registry.LocalMachine
                            .OpenSubKey(@"SOFTWARE\Microsoft\NET Framework Setup\NDP"))
                 {
                     if (ndpKey == null)
@@ -52,7 +52,7 @@ namespace zaldeRia.Setup.Statistics
 
                         var sp = Convert.ToInt32(versionKey?.GetValue("SP", 0));
 
-                        var dotNetVersion = new DotNetVersion($"{versionKeyName}_sp{sp}", versionIsOlderThanNet45: false);
+                        var dotNetVersion = new DotNetVersion($"{versionKeyName}_sp{sp}", is48OrHigher: false);
                         versions.Add(dotNetVersion);
                     }
                 }
@@ -138,8 +138,8 @@ namespace zaldeRia.Setup.Statistics
 
             if (productVersion != null)
             {
-                return new DotNetVersion(productVersion, release: releaseKey,
-                    versionIsOlderThanNet45: releaseKey >= Net48ReleaseKey);
+                return new DotNetVersion(productVersion, releaseKey: releaseKey,
+                    is48OrHigher: releaseKey >= Net48ReleaseKey);
             }
 
             return null;

@@ -67,7 +67,7 @@ namespace zaldeRia.Setup.Web
 
             if (_targets != null)
             {
-                entries = entries.Where(e => e.Targets.Intersect(_targets).Any());
+                entries = entries.Where(e => e.Targets.Intersect(_targets).Any()).ToArray();
             }
 
             _entries = new ConcurrentStack<DownloadEntry>(
@@ -270,7 +270,7 @@ namespace zaldeRia.Setup.Web
 
         private static bool CanRestoreEntry(ManifestEntry manifestEntry)
         {
-            return manifestEntry.Platform == ManifestPlatform.Agnostic;
+            return manifestEntry.Platform == ManifestEntryPlatform.Any;
         }
     }
 }

@@ -42,7 +42,7 @@ namespace zaldeRia.Setup.Web
 
             if (_fileSystemService.ExistsFile(tempTargetFile))
             {
-                _fileSystemService.DeleteFile(tempTargetFile, rethrowIfNecessary: true);
+                _fileSystemService.DeleteFile(tempTargetFile, throwOnError: true);
             }
 
             return _bestRootUrlService
@@ -89,7 +89,7 @@ namespace zaldeRia.Setup.Web
             _logger.Info("File " + tempTargetFile + " successfully unzipped");
             try
             {
-                _fileSystemService.DeleteFile(tempTargetFile, rethrowIfNecessary: true);
+                _fileSystemService.DeleteFile(tempTargetFile, throwOnError: true);
             }
             catch (Exception exception)
             {
