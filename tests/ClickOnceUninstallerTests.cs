@@ -15,7 +15,7 @@ namespace zaldeRia.Setup.Tests
         private const string StorePath = DeploymentPath + @"\SideBySide\2.0";
 
         private readonly string _id = Guid.NewGuid().ToString("N").Substring(0, 8);
-        private readonly string[] _createdRoots = { FirstMissingKey(UninstallPath), FirstMissingKey(StorePath) };
+        private readonly RegistryCleanup _registryCleanup = new RegistryCleanup(Microsoft.Win32.Registry.CurrentUser, UninstallPath, StorePath);
         private readonly TempFolder _folder = new TempFolder();
 
         private string AssemblyName => $"Legacy{_id}.application";
@@ -109,21 +109,6 @@ namespace zaldeRia.Setup.Tests
             }
         }
 
-        /// <summary>The outermost key of the path that does not exist yet: the test removes it afterwards.</summary>
-        private static string FirstMissingKey(string keyPath)
-        {
-            var parts = keyPath.Split('\\');
-            for (var count = 1; count <= parts.Length; count++)
-            {
-                var path = string.Join("\\", parts.Take(count));
-                if (!Exists(path))
-                {
-                    return path;
-                }
-            }
-            return null;
-        }
-
         public void Dispose()
         {
             Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree($@"{UninstallPath}\{Key("legacy")}", false);
@@ -138,10 +123,7 @@ namespace zaldeRia.Setup.Tests
                     }
                 }
             }
-            foreach (var root in _createdRoots.Where(r => r != null))
-            {
-                Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(root, false);
-            }
+            _registryCleanup.Dispose();
             _folder.Dispose();
         }
     }

@@ -15,44 +15,6 @@ using zaldeRia.Setup.Web;
 
 namespace zaldeRia.Setup.Tests
 {
-    /// <summary>Removes, after a test, the outermost keys of the given paths that did not exist before it.</summary>
-    public sealed class RegistryCleanup : IDisposable
-    {
-        private readonly RegistryKey _hive;
-        private readonly string[] _createdRoots;
-
-        public RegistryCleanup(RegistryKey hive, params string[] keyPaths)
-        {
-            _hive = hive;
-            _createdRoots = keyPaths.Select(FirstMissingKey).Where(p => p != null).Distinct().ToArray();
-        }
-
-        private string FirstMissingKey(string keyPath)
-        {
-            var parts = keyPath.Split('\\');
-            for (var count = 1; count <= parts.Length; count++)
-            {
-                var path = string.Join("\\", parts.Take(count));
-                using (var key = _hive.OpenSubKey(path))
-                {
-                    if (key == null)
-                    {
-                        return path;
-                    }
-                }
-            }
-            throw new InvalidOperationException($"The test's key {keyPath} exists already");
-        }
-
-        public void Dispose()
-        {
-            foreach (var root in _createdRoots)
-            {
-                _hive.DeleteSubKeyTree(root, false);
-            }
-        }
-    }
-
     public class FileAssociationProviderTests
     {
         [Fact]

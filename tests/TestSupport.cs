@@ -174,6 +174,7 @@ namespace zaldeRia.Setup.Tests
 
 namespace zaldeRia.Setup.Tests
 {
+    using Microsoft.Win32;
     using zaldeRia.Setup.Diagnostic;
     using zaldeRia.Setup.FileSystem;
     using zaldeRia.Setup.Metadata;
@@ -230,5 +231,43 @@ namespace zaldeRia.Setup.Tests
 
         public IProductWebClient CreateProductWebClient(string outputTempFolder, string alternativeSourceFolder, CancellationToken cancellationToken) =>
             throw new NotSupportedException();
+    }
+
+    /// <summary>Removes, after a test, the outermost keys of the given paths that did not exist before it.</summary>
+    public sealed class RegistryCleanup : IDisposable
+    {
+        private readonly RegistryKey _hive;
+        private readonly string[] _createdRoots;
+
+        public RegistryCleanup(RegistryKey hive, params string[] keyPaths)
+        {
+            _hive = hive;
+            _createdRoots = keyPaths.Select(FirstMissingKey).Where(p => p != null).Distinct().ToArray();
+        }
+
+        private string FirstMissingKey(string keyPath)
+        {
+            var parts = keyPath.Split('\\');
+            for (var count = 1; count <= parts.Length; count++)
+            {
+                var path = string.Join("\\", parts.Take(count));
+                using (var key = _hive.OpenSubKey(path))
+                {
+                    if (key == null)
+                    {
+                        return path;
+                    }
+                }
+            }
+            return null;
+        }
+
+        public void Dispose()
+        {
+            foreach (var root in _createdRoots)
+            {
+                _hive.DeleteSubKeyTree(root, false);
+            }
+        }
     }
 }

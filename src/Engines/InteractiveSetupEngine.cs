@@ -93,8 +93,8 @@ namespace zaldeRia.Setup.Engines
             {
                 e.Cancel = true;
                 _isCancelEnabled = false;
-                CancellationTokenSource.Cancel();
                 _dispatcher.ExecuteAsync(progress => progress.HandleCancelling());
+                CancellationTokenSource.Cancel();
                 return;
             }
 
