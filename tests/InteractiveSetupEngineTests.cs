@@ -63,19 +63,6 @@ namespace zaldeRia.Setup.Tests
             }
         }
 
-        private sealed class Scenario : ISetupScenario
-        {
-            private readonly Action _run;
-
-            public Scenario(Action run) => _run = run;
-
-            public void Prepare()
-            {
-            }
-
-            public void Run() => _run();
-        }
-
         [Fact]
         public void ClosingWhileCancelIsEnabledCancelsInsteadOfClosing()
         {
@@ -87,7 +74,7 @@ namespace zaldeRia.Setup.Tests
                 using (var engine = new InteractiveSetupEngine(context, viewModel, window, new ImmediateDispatcher(viewModel.ProgressViewModel)))
                 {
                     var cancelEnabled = new ManualResetEventSlim();
-                    var execution = Task.Run(() => engine.Execute(new Scenario(() =>
+                    var execution = Task.Run(() => engine.Execute(new ScenarioDouble(() =>
                     {
                         engine.EnableCancel();
                         cancelEnabled.Set();
@@ -124,7 +111,7 @@ namespace zaldeRia.Setup.Tests
                 var launched = 0;
                 using (var engine = new InteractiveSetupEngine(context, viewModel, window, new ImmediateDispatcher(viewModel.ProgressViewModel)))
                 {
-                    var execution = Task.Run(() => engine.Execute(new Scenario(() => engine.EnableLaunch("Finish", "Launch it", () => launched++))));
+                    var execution = Task.Run(() => engine.Execute(new ScenarioDouble(() => engine.EnableLaunch("Finish", "Launch it", () => launched++))));
 
                     SpinWait.SpinUntil(() => viewModel.ProgressViewModel.State == SetupState.Completed, TimeSpan.FromSeconds(30));
                     Assert.True(viewModel.MainPageViewModel.CanLaunch);

@@ -237,6 +237,26 @@ namespace zaldeRia.Setup.Tests
         }
 
         [Fact]
+        public void UnexpectedFailureEndsAsAnUnhandledExceptionAndIsReported()
+        {
+            using (var folder = new TempFolder())
+            {
+                var reportEngine = new ReportEngineDouble();
+                var context = new TestSetupContext(new TestFileSystem(folder.Path), reportEngine);
+                var failure = new InvalidOperationException("unexpected");
+                using (var engine = new SilentSetupEngine(context, TextWriter.Null, new StringReader("")))
+                {
+                    var error = engine.Execute(new ScenarioDouble(() => throw failure));
+
+                    Assert.Equal(SetupError.UnhandledException, error);
+                    Assert.Same(failure, error.Exception);
+                    Assert.Same(failure, reportEngine.Exception);
+                    Assert.EndsWith("Error STcdunexpected", error.Format("zaldeRia Demo"));
+                }
+            }
+        }
+
+        [Fact]
         public void LogOutputPathWritesTheLogThere()
         {
             using (var setup = new SetupRun())

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Security;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Xml.Linq;
 using zaldeRia.Setup;
 
@@ -269,5 +270,39 @@ namespace zaldeRia.Setup.Tests
                 _hive.DeleteSubKeyTree(root, false);
             }
         }
+    }
+
+    /// <summary>Records reports; troubleshooting completes when the test says so.</summary>
+    public sealed class ReportEngineDouble : ISetupReportEngine
+    {
+        public TaskCompletionSource<object> Troubleshooting { get; } = new TaskCompletionSource<object>();
+        public string Description { get; private set; }
+        public Exception Exception { get; private set; }
+
+        public Task ReportAsync(string description, Exception exception)
+        {
+            Description = description;
+            Exception = exception;
+            return Task.CompletedTask;
+        }
+
+        public Task TroubleshootAsync(string description, CancellationToken cancellationToken)
+        {
+            Description = description;
+            return Troubleshooting.Task;
+        }
+    }
+
+    public sealed class ScenarioDouble : zaldeRia.Setup.Scenarios.ISetupScenario
+    {
+        private readonly Action _run;
+
+        public ScenarioDouble(Action run) => _run = run;
+
+        public void Prepare()
+        {
+        }
+
+        public void Run() => _run();
     }
 }

@@ -52,24 +52,10 @@ namespace zaldeRia.Setup.Tests
 
     public class TroubleshootingPageViewModelTests
     {
-        private sealed class PendingReportEngine : ISetupReportEngine
-        {
-            public TaskCompletionSource<object> Troubleshooting { get; } = new TaskCompletionSource<object>();
-            public string Description { get; private set; }
-
-            public Task ReportAsync(string description, Exception exception) => Task.CompletedTask;
-
-            public Task TroubleshootAsync(string description, CancellationToken cancellationToken)
-            {
-                Description = description;
-                return Troubleshooting.Task;
-            }
-        }
-
         [Fact]
         public async Task SubmitSendsTheMessageAndReturnsToTheMainPage()
         {
-            var reportEngine = new PendingReportEngine();
+            var reportEngine = new ReportEngineDouble();
             using (var folder = new TempFolder())
             {
                 var page = new TroubleshootingPageViewModel(new TestSetupContext(new TestFileSystem(folder.Path), reportEngine), new ProgressViewModel("zaldeRia Demo"));
@@ -94,7 +80,7 @@ namespace zaldeRia.Setup.Tests
         [Fact]
         public async Task FailedSubmitShowsTheErrorAndStaysOnThePage()
         {
-            var reportEngine = new PendingReportEngine();
+            var reportEngine = new ReportEngineDouble();
             using (var folder = new TempFolder())
             {
                 var page = new TroubleshootingPageViewModel(new TestSetupContext(new TestFileSystem(folder.Path), reportEngine), new ProgressViewModel("zaldeRia Demo"));
