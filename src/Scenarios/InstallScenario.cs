@@ -70,6 +70,7 @@ namespace zaldeRia.Setup.Scenarios
             }
 
             SafeRenameExistingLegacyShortcut(fileSystem.UserDesktopFolderPath);
+            // The programs folder can be missing (under Mono its path is empty): then there is nothing to create in.
             if (fileSystem.Service.ExistsFolder(fileSystem.UserProgramsFolderPath))
             {
                 SafeCreateDefaultShortcut(fileSystem.UserProgramsFolderPath);
