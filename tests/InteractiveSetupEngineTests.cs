@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Concurrent;
 using System.ComponentModel;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
@@ -48,17 +50,25 @@ namespace zaldeRia.Setup.Tests
             }
         }
 
-        private sealed class ImmediateDispatcher : ISetupViewModelDispatcher
+        /// <summary>Stands in for the WPF dispatcher: actions queue until the test's thread, as the UI thread, runs them.</summary>
+        private sealed class QueuedDispatcher : ISetupViewModelDispatcher
         {
+            private readonly BlockingCollection<Action> _queue = new BlockingCollection<Action>();
             private readonly IProgressViewModel _progress;
 
-            public ImmediateDispatcher(IProgressViewModel progress) => _progress = progress;
+            public QueuedDispatcher(IProgressViewModel progress) => _progress = progress;
 
-            public void ExecuteAsync(Action<IProgressViewModel> action)
+            public void ExecuteAsync(Action<IProgressViewModel> action) => _queue.Add(() => action(_progress));
+
+            public void RunUntil(Func<bool> condition)
             {
-                lock (_progress)
+                var deadline = DateTime.UtcNow.AddSeconds(30);
+                while (!condition() && DateTime.UtcNow < deadline)
                 {
-                    action(_progress);
+                    if (_queue.TryTake(out var action, 10))
+                    {
+                        action();
+                    }
                 }
             }
         }
@@ -71,24 +81,31 @@ namespace zaldeRia.Setup.Tests
                 var context = new TestSetupContext(new TestFileSystem(folder.Path));
                 var viewModel = new SetupViewModel(context);
                 var window = new WindowDouble();
-                using (var engine = new InteractiveSetupEngine(context, viewModel, window, new ImmediateDispatcher(viewModel.ProgressViewModel)))
+                var dispatcher = new QueuedDispatcher(viewModel.ProgressViewModel);
+                using (var engine = new InteractiveSetupEngine(context, viewModel, window, dispatcher))
                 {
                     var cancelEnabled = new ManualResetEventSlim();
+                    var release = new ManualResetEventSlim();
                     var execution = Task.Run(() => engine.Execute(new ScenarioDouble(() =>
                     {
                         engine.EnableCancel();
                         cancelEnabled.Set();
                         engine.CancellationToken.WaitHandle.WaitOne(TimeSpan.FromSeconds(30));
+                        release.Wait(TimeSpan.FromSeconds(30));
                         engine.CancellationToken.ThrowIfCancellationRequested();
                     })));
 
-                    Assert.True(cancelEnabled.Wait(TimeSpan.FromSeconds(30)));
+                    dispatcher.RunUntil(() => cancelEnabled.IsSet);
                     window.Close();
 
                     Assert.False(window.IsClosed);
                     Assert.True(engine.CancellationToken.IsCancellationRequested);
-                    SpinWait.SpinUntil(() => viewModel.ProgressViewModel.State == SetupState.Info, TimeSpan.FromSeconds(30));
-                    Assert.Equal(SetupState.Info, viewModel.ProgressViewModel.State);
+
+                    window.Close();
+
+                    Assert.False(window.IsClosed);
+                    release.Set();
+                    dispatcher.RunUntil(() => viewModel.ProgressViewModel.State == SetupState.Info);
                     Assert.True(viewModel.CanClose);
 
                     window.Close();
@@ -109,12 +126,17 @@ namespace zaldeRia.Setup.Tests
                 var viewModel = new SetupViewModel(context);
                 var window = new WindowDouble();
                 var launched = 0;
-                using (var engine = new InteractiveSetupEngine(context, viewModel, window, new ImmediateDispatcher(viewModel.ProgressViewModel)))
+                var dispatcher = new QueuedDispatcher(viewModel.ProgressViewModel);
+                var uiThread = Thread.CurrentThread.ManagedThreadId;
+                var canExecuteChangedThreads = new ConcurrentBag<int>();
+                viewModel.MainPageViewModel.LaunchCommand.CanExecuteChanged += (_, __) => canExecuteChangedThreads.Add(Thread.CurrentThread.ManagedThreadId);
+                using (var engine = new InteractiveSetupEngine(context, viewModel, window, dispatcher))
                 {
                     var execution = Task.Run(() => engine.Execute(new ScenarioDouble(() => engine.EnableLaunch("Finish", "Launch it", () => launched++))));
 
-                    SpinWait.SpinUntil(() => viewModel.ProgressViewModel.State == SetupState.Completed, TimeSpan.FromSeconds(30));
+                    dispatcher.RunUntil(() => viewModel.ProgressViewModel.State == SetupState.Completed);
                     Assert.True(viewModel.MainPageViewModel.CanLaunch);
+                    Assert.Equal(new[] { uiThread }, canExecuteChangedThreads.Distinct());
                     viewModel.MainPageViewModel.LaunchCommand.Execute(null);
 
                     Assert.Equal(SetupError.None, execution.Result);

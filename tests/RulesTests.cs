@@ -81,7 +81,7 @@ namespace zaldeRia.Setup.Tests
                 Assert.Equal("beta", File.ReadAllText(folder.Combine("out", "b.txt")));
                 Assert.Equal("beta", File.ReadAllText(folder.Combine("out", "sub", "b.txt")));
 
-                Assert.NotEqual(0, zip.Decode(Path.Combine(input, "a.txt"), folder.Combine("out")));
+                Assert.Throws<InvalidDataException>(() => zip.Decode(Path.Combine(input, "a.txt"), folder.Combine("out")));
             }
         }
     }

@@ -11,7 +11,7 @@ namespace zaldeRia.Setup.Engines
 {
     /// <summary>
     /// Runs setup behind the setup window: the scenario runs off the UI thread once the window
-    /// shows, progress and the result go to the view model through the dispatcher, and closing
+    /// shows, progress, launch and the result go to the view model through the dispatcher, and closing
     /// the window while cancel is enabled cancels setup instead.
     /// </summary>
     public class InteractiveSetupEngine : SetupEngineBase
@@ -49,8 +49,11 @@ namespace zaldeRia.Setup.Engines
             {
                 error = base.Execute(scenario);
                 _isCancelEnabled = false;
-                _viewModel.CanClose = true;
-                _dispatcher.ExecuteAsync(progress => progress.HandleResult(error));
+                _dispatcher.ExecuteAsync(progress =>
+                {
+                    _viewModel.CanClose = true;
+                    progress.HandleResult(error);
+                });
             }));
 
             _window.ShowDialog();
@@ -72,13 +75,13 @@ namespace zaldeRia.Setup.Engines
         public override void EnableLaunch(string title, string description, Action launchAction)
         {
             _launchAction = launchAction;
-            _viewModel.EnableLaunch(title, description);
+            _dispatcher.ExecuteAsync(_ => _viewModel.EnableLaunch(title, description));
         }
 
         public override void DisableLaunch()
         {
             _launchAction = null;
-            _viewModel.DisableLaunch();
+            _dispatcher.ExecuteAsync(_ => _viewModel.DisableLaunch());
         }
 
         public override void Dispose()
@@ -93,6 +96,7 @@ namespace zaldeRia.Setup.Engines
             {
                 e.Cancel = true;
                 _isCancelEnabled = false;
+                _viewModel.CanClose = false;
                 _dispatcher.ExecuteAsync(progress => progress.HandleCancelling());
                 CancellationTokenSource.Cancel();
                 return;

@@ -9,7 +9,6 @@ namespace zaldeRia.Setup.Tools
     public class ZipAlgorithm : IZipAlgorithm
     {
         private const int Success = 0;
-        private const int Failure = 1;
 
         private readonly ISetupLogger _logger = SetupLoggerFactory.GetClassLogger("ZipAlgorithm");
         private readonly ISetupFileSystemService _fileSystemService;
@@ -97,7 +96,7 @@ namespace zaldeRia.Setup.Tools
             catch (Exception exception)
             {
                 _logger.Error(exception, "Unable to " + operation);
-                return Failure;
+                throw;
             }
         }
     }
