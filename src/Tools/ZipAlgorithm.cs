@@ -20,7 +20,7 @@ namespace zaldeRia.Setup.Tools
 
         public int Decode(string archiveFilePath, string outputDirectory)
         {
-            return Try(() =>
+            return RunLoggingFailure(() =>
             {
                 using (var archive = ZipFile.OpenRead(archiveFilePath))
                 {
@@ -42,7 +42,7 @@ namespace zaldeRia.Setup.Tools
 
         public int Encode(string archiveFilePath, ZipCompressionLevel compressionLevel, params string[] inputFiles)
         {
-            return Try(() =>
+            return RunLoggingFailure(() =>
             {
                 using (var archive = CreateArchive(archiveFilePath))
                 {
@@ -56,7 +56,7 @@ namespace zaldeRia.Setup.Tools
 
         public int EncodeDirectoryContent(string archiveFilePath, ZipCompressionLevel compressionLevel, string directoryPath)
         {
-            return Try(() =>
+            return RunLoggingFailure(() =>
             {
                 var rootPath = Path.GetFullPath(directoryPath).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
                 using (var archive = CreateArchive(archiveFilePath))
@@ -86,7 +86,7 @@ namespace zaldeRia.Setup.Tools
             };
         }
 
-        private int Try(Action action, string operation)
+        private int RunLoggingFailure(Action action, string operation)
         {
             try
             {
