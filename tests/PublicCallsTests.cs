@@ -50,7 +50,16 @@ namespace zaldeRia.Setup.Tests
                 Assert.True(readBack.ContainsOpenWith(document));
                 Assert.False(readBack.ContainsOpenWith(other));
 
+                association.AddOpenWith(other);
+                association.Write();
+                readBack.Reload();
+                Assert.True(readBack.ContainsOpenWith(other));
+
                 readBack.Remove();
+                association.Reload();
+                Assert.False(association.Exists);
+                Assert.Null(association.DefaultProgId);
+                Assert.False(association.ContainsOpenWith(document));
                 document.Remove();
                 Assert.False(provider.ResolveFileAssociation(extension).Exists);
                 Assert.Null(provider.ResolveProgId(document.ProgId).OpenCommand);

@@ -1,10 +1,14 @@
+using System;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Xml.Linq;
 using Xunit;
 using zaldeRia.Setup.ClickOnce;
+using zaldeRia.Setup.Errors;
 using zaldeRia.Setup.FileSystem;
+using zaldeRia.Setup.Metadata;
+using zaldeRia.Setup.Registry;
 using zaldeRia.Setup.Shared;
 using zaldeRia.Setup.Tools;
 
@@ -48,6 +52,49 @@ namespace zaldeRia.Setup.Tests
 
                 Assert.False(Directory.Exists(source));
                 Assert.Equal(new[] { "new.txt" }, Directory.GetFiles(target).Select(Path.GetFileName));
+            }
+        }
+    }
+
+    public class ProductFolderManagerTests
+    {
+        /// <summary>The real service, except that no folder can be deleted, as when a file in it is in use.</summary>
+        private sealed class InUseFoldersService : SetupFileSystemService, ISetupFileSystemService
+        {
+            public new bool DeleteFolder(string path, bool recursive, bool throwOnError) =>
+                throwOnError ? throw new IOException($"A file in \"{path}\" is in use") : false;
+        }
+
+        [Fact]
+        public void RemovingAVersionThatCannotBeDeletedThrowsOnlyWhenAsked()
+        {
+            using (var folder = new TempFolder())
+            {
+                var fileSystem = new TestFileSystem(folder.Path) { Service = new InUseFoldersService() };
+                var manager = new ProductFolderManager(Manifest.GetFromExecutingAssembly(), fileSystem);
+                var version = new Version(1, 0, 0, 0);
+                Directory.CreateDirectory(manager.GetFolderPath(version));
+
+                var error = Assert.Throws<SetupException>(() => manager.RemoveVersion(version, true));
+                Assert.Equal(SetupError.UnableToRemoveApplicationFiles, error.Error);
+                manager.RemoveVersion(version, false);
+            }
+        }
+    }
+
+    public class UninstallSectionTests
+    {
+        [Fact]
+        public void WritesAVersionOfTwoComponentsAsFour()
+        {
+            var name = "zaldeRia.Tests." + Guid.NewGuid().ToString("N");
+            using (new RegistryCleanup(Microsoft.Win32.Registry.CurrentUser, UninstallSectionBuilder.GetRelativeToBaseSectionPath(name)))
+            {
+                new UninstallSection(name) { DisplayName = "zaldeRia Demo", DisplayVersion = new Version(1, 2) }.Write();
+
+                var readBack = new UninstallSection(name);
+                Assert.True(readBack.Exists);
+                Assert.Equal(new Version(1, 2, 0, 0), readBack.DisplayVersion);
             }
         }
     }

@@ -209,7 +209,7 @@ namespace zaldeRia.Setup.Tests
         public string EntryPath { get; }
         public string UninstallPath { get; }
         public string LauncherPath { get; }
-        public ISetupFileSystemService Service { get; }
+        public ISetupFileSystemService Service { get; set; }
         public IFileOperations FileOperations { get; }
     }
 

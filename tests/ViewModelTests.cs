@@ -92,6 +92,7 @@ namespace zaldeRia.Setup.Tests
 
                 Assert.Null(mainPageRequested);
                 Assert.Equal(SetupStrings.FailedToSubmitReport, page.ErrorMessage);
+                Assert.DoesNotContain("successfully", page.ErrorMessage);
                 Assert.True(page.SubmitCommand.CanExecute(null));
 
                 page.RequestMainPageCommand.Execute(null);

@@ -34,7 +34,7 @@ namespace zaldeRia.Setup.AttachedProperties
                 return;
             }
 
-            var hyperlinks = GetHyperlinkArgs(textBlock).ToArray();
+            var hyperlinks = (GetHyperlinkArgs(textBlock) ?? Enumerable.Empty<Hyperlink>()).ToArray();
             if (!hyperlinks.Any())
             {
                 textBlock.Text = stringFormat;

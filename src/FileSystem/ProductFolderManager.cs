@@ -87,6 +87,11 @@ namespace zaldeRia.Setup.FileSystem
 
 		public Version[] GetExistingVersionsTemp()
 		{
+			if (!_fileSystemService.ExistsFolder(_productFolderPath))
+			{
+				return new Version[0];
+			}
+
 			return Directory.EnumerateDirectories(_productFolderPath, "_apptemp_*", SearchOption.TopDirectoryOnly)
 				.Select(p => ParseVersionFromFolderPath(p, "_apptemp_")).Where(v => v != null).Select(v => v)
 				.OrderBy(v => v).ToArray();
@@ -146,7 +151,7 @@ namespace zaldeRia.Setup.FileSystem
                     _logger.Info(
                         $"Removing version \"{version.FourComponentString()}\" from folder \"{folder}\"");
 
-                    _fileSystemService.DeleteFolder(folder, true, false);
+                    _fileSystemService.DeleteFolder(folder, true, true);
 
                     _logger.Info($"Version \"{version.FourComponentString()}\" successfully removed");
                 }

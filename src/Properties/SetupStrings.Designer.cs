@@ -264,7 +264,7 @@ namespace zaldeRia.Setup.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Troubleshooting information submitted successfully..
+        ///   Looks up a localized string similar to We were unable to submit troubleshooting information. Please, try again later..
         /// </summary>
         public static string FailedToSubmitReport {
             get {

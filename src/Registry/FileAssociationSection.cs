@@ -86,6 +86,7 @@ namespace zaldeRia.Setup.Registry
 
         public void Reload()
         {
+            ResetInternal();
             int attempt = 0;
 
             while (true)
@@ -139,6 +140,9 @@ namespace zaldeRia.Setup.Registry
 
             _openWithSet.UnionWith(_openWithToAddSet);
             _openWithSet.ExceptWith(_openWithToDeleteSet);
+
+            _openWithToAddSet.Clear();
+            _openWithToDeleteSet.Clear();
         }
 
         private bool ReadInternal(RegistryKey registryKey)

@@ -4,6 +4,7 @@ using System.IO;
 using System.Text;
 using Microsoft.Win32;
 using zaldeRia.Setup.Diagnostic;
+using zaldeRia.Setup.Extensions;
 
 namespace zaldeRia.Setup.Registry
 {
@@ -63,7 +64,7 @@ namespace zaldeRia.Setup.Registry
         }
 
         public static void SetVersion(this RegistryKey registryKey, string name, Version value) =>
-            SetStringValue(registryKey, name, value.ToString(4));
+            SetStringValue(registryKey, name, value.FourComponentString());
 
         public static void SetDate(this RegistryKey registryKey, string name, DateTime value) =>
             SetStringValue(registryKey, name, value.ToString(DateFormat));

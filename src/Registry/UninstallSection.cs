@@ -144,10 +144,18 @@ namespace zaldeRia.Setup.Registry
                     {
                         writableSubKey.SetBool(UninstallSectionBuilder.NoModifyKey, NoModify);
                     }
+                    else
+                    {
+                        writableSubKey.DeleteValue(UninstallSectionBuilder.NoModifyKey, false);
+                    }
 
                     if (NoRepair)
                     {
                         writableSubKey.SetBool(UninstallSectionBuilder.NoRepairKey, NoRepair);
+                    }
+                    else
+                    {
+                        writableSubKey.DeleteValue(UninstallSectionBuilder.NoRepairKey, false);
                     }
 
                     if (InstallLocation != null)

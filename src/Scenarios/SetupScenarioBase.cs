@@ -123,7 +123,7 @@ namespace zaldeRia.Setup.Scenarios
 		{
 			try
 			{
-				var process = new Process();
+				using var process = new Process();
 				process.StartInfo.FileName = "dotnet.exe";
 				process.StartInfo.Arguments = "--list-runtimes";
 				process.StartInfo.UseShellExecute = false;
@@ -233,8 +233,18 @@ namespace zaldeRia.Setup.Scenarios
 				var folderPath = ProductFolderManager.GetFolderPath(previousVersion);
 				var isPreviousVersionRunning = currentApplicationProcesses.Any(delegate(Process p)
 				{
-					ProcessModule mainModule = p.MainModule;
-					return mainModule != null && mainModule.FileName?.StartsWith(folderPath.TrimEnd('\\') + "\\") == true;
+					try
+					{
+						ProcessModule mainModule = p.MainModule;
+						return mainModule != null && mainModule.FileName?.StartsWith(folderPath.TrimEnd('\\') + "\\") == true;
+					}
+					catch (Exception e)
+					{
+						// The modules of a process of another bitness or user cannot be read, nor those of one
+						// that has just exited: the version is kept as if it were running.
+						Logger.Warn(e, $"Unable to read the main module of process {p.Id}");
+						return true;
+					}
 				});
 				if (isPreviousVersionRunning)
 				{
@@ -244,6 +254,10 @@ namespace zaldeRia.Setup.Scenarios
 				{
 					ProductFolderManager.RemoveVersion(previousVersion, throwOnError: false);
 				}
+			}
+			foreach (var process in currentApplicationProcesses)
+			{
+				process.Dispose();
 			}
 
 			foreach (var previousVersion2 in ProductFolderManager.GetExistingVersionsTemp().ToArray())

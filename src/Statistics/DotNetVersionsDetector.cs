@@ -48,7 +48,7 @@ namespace zaldeRia.Setup.Statistics
                     foreach (var versionKeyName in ndpKey.GetSubKeyNames()
                         .Except(new[] { "CDF", "v4", "v4.0" }))
                     {
-                        var versionKey = ndpKey.OpenSubKey(versionKeyName);
+                        using var versionKey = ndpKey.OpenSubKey(versionKeyName);
 
                         var sp = Convert.ToInt32(versionKey?.GetValue("SP", 0));
 

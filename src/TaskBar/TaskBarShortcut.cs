@@ -80,7 +80,7 @@ public class TaskBarShortcut
                     var shortcut = shortcutLoader.Load(filePath);
                     if (shortcut == null)
                         continue;
-                    if (!(shortcut.Target?.StartsWith(installationInfo.InstallLocation.TrimEnd('\\') + "\\") ?? false))
+                    if (!(shortcut.Target?.StartsWith(installationInfo.InstallLocation.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase) ?? false))
                         continue;
 
                     if (shortcut.Target != installationInfo.ExeFilePath
@@ -187,7 +187,7 @@ public class TaskBarShortcut
                     if (shortcut == null || string.IsNullOrWhiteSpace(shortcut.Target))
                         continue;
 
-                    if (!shortcut.Target.StartsWith(installationInfo.InstallLocation.TrimEnd('\\') + "\\"))
+                    if (!shortcut.Target.StartsWith(installationInfo.InstallLocation.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase))
                         continue;
 
                     if (!shortcut.Target.EndsWith("\\" + installationInfo.ExeFileName))

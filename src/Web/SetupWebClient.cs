@@ -153,7 +153,7 @@ namespace zaldeRia.Setup.Web
                 _fileSystemService.CreateFolder(targetDirectoryPath);
             }
 
-            var downloadTask = task.Result.NotNull("downloadTask.Result == null");
+            using (var downloadTask = task.Result.NotNull("downloadTask.Result == null"))
             using (var fileStream = _fileSystemService.CreateFile(targetFile))
             {
                 var buffer = new byte[81920];
