@@ -70,7 +70,7 @@ namespace zaldeRia.Setup.Tests
         {
             using (var folder = new TempFolder())
             {
-                var fileSystem = new TestFileSystem(folder.Path) { Service = new InUseFoldersService() };
+                var fileSystem = new TestFileSystem(folder.Path, new InUseFoldersService());
                 var manager = new ProductFolderManager(Manifest.GetFromExecutingAssembly(), fileSystem);
                 var version = new Version(1, 0, 0, 0);
                 Directory.CreateDirectory(manager.GetFolderPath(version));

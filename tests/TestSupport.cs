@@ -185,7 +185,7 @@ namespace zaldeRia.Setup.Tests
     /// <summary>A setup file system whose folders all lie in a temporary folder.</summary>
     public class TestFileSystem : ISetupFileSystem
     {
-        public TestFileSystem(string root)
+        public TestFileSystem(string root, ISetupFileSystemService service = null)
         {
             CompanyFolderPath = System.IO.Path.Combine(root, "Teldalio");
             ProductFamilyFolderPath = System.IO.Path.Combine(CompanyFolderPath, "zaldeRia Demo");
@@ -195,7 +195,7 @@ namespace zaldeRia.Setup.Tests
             EntryPath = typeof(Program).Assembly.Location;
             UninstallPath = System.IO.Path.Combine(ProductFolderPath, "uninstall.exe");
             LauncherPath = System.IO.Path.Combine(ProductFolderPath, "launcher.exe");
-            Service = new SetupFileSystemService();
+            Service = service ?? new SetupFileSystemService();
             FileOperations = new FileOperations(Service);
             Directory.CreateDirectory(UserDesktopFolderPath);
             Directory.CreateDirectory(UserProgramsFolderPath);
@@ -209,7 +209,7 @@ namespace zaldeRia.Setup.Tests
         public string EntryPath { get; }
         public string UninstallPath { get; }
         public string LauncherPath { get; }
-        public ISetupFileSystemService Service { get; set; }
+        public ISetupFileSystemService Service { get; }
         public IFileOperations FileOperations { get; }
     }
 
