@@ -24,7 +24,7 @@ namespace zaldeRia.Setup.ClickOnce
 
         public static IUninstallSection FindUninstallSection(string assemblyName)
         {
-            using (var uninstallRootKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall"))
+            using (var uninstallRootKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(UninstallSectionBuilder.UninstallRegistryPath))
             {
                 // Returns null when the Uninstall key is missing or no entry matches. Names are
                 // compared exactly, so the match is case-sensitive. FirstOrDefault runs the lazy

@@ -23,11 +23,11 @@ namespace zaldeRia.Setup.FileSystem
 			
 			ProductFolderPath = _productFolderPath;
 			_fileSystemService = fileSystem.Service;
-			ExeFileName = $"{manifest.ImmutableSimplifiedApplicationName}.exe";
-			ExeConfigFileName = $"{manifest.ImmutableSimplifiedApplicationName}.dll.config";
+			ExeFileName = string.Format(SetupFileSystemConstants.ExeFileFormat, manifest.ImmutableSimplifiedApplicationName);
+			ExeConfigFileName = string.Format(SetupFileSystemConstants.ExeConfigFileFormat, manifest.ImmutableSimplifiedApplicationName);
 
 			ExeFilePath = GetExePath(manifest.GetVersion());
-			LauncherFilePath = Path.Combine(_productFolderPath, "launcher.exe");
+			LauncherFilePath = Path.Combine(_productFolderPath, SetupFileSystemConstants.LauncherFileName);
 			AnyVersionDesktopShortcutPathRegex = BuildAnyVersionDesktopShortcutPathRegex();
 		}
 
@@ -67,8 +67,8 @@ namespace zaldeRia.Setup.FileSystem
 
 			var versions = new System.Collections.Generic.HashSet<Version>();
 
-			foreach (var version in Directory.EnumerateDirectories(_productFolderPath, "app_*", SearchOption.TopDirectoryOnly)
-			    .Select(p => ParseVersionFromFolderPath(p, "app_")))
+			foreach (var version in Directory.EnumerateDirectories(_productFolderPath, SetupFileSystemConstants.ProductVersionFolderSearchPattern, SearchOption.TopDirectoryOnly)
+			    .Select(p => ParseVersionFromFolderPath(p, SetupFileSystemConstants.ProductVersionFolderPrefix)))
 			{
 				if (version != null)
 				{
@@ -92,8 +92,8 @@ namespace zaldeRia.Setup.FileSystem
 				return new Version[0];
 			}
 
-			return Directory.EnumerateDirectories(_productFolderPath, "_apptemp_*", SearchOption.TopDirectoryOnly)
-				.Select(p => ParseVersionFromFolderPath(p, "_apptemp_")).Where(v => v != null).Select(v => v)
+			return Directory.EnumerateDirectories(_productFolderPath, SetupFileSystemConstants.ProductVersionTempFolderSearchPattern, SearchOption.TopDirectoryOnly)
+				.Select(p => ParseVersionFromFolderPath(p, SetupFileSystemConstants.ProductVersionTempFolderPrefix)).Where(v => v != null).Select(v => v)
 				.OrderBy(v => v).ToArray();
 		}
 
@@ -124,7 +124,7 @@ namespace zaldeRia.Setup.FileSystem
 				throw new ArgumentNullException(nameof(version));
 			}
 
-			return Path.Combine(_productFolderPath, $"app_{version.FourComponentString()}");
+			return Path.Combine(_productFolderPath, string.Format(SetupFileSystemConstants.ProductVersionFolderFormat, version.FourComponentString()));
 		}
 
 		public string GetTempFolderPath(Version version)
@@ -134,7 +134,7 @@ namespace zaldeRia.Setup.FileSystem
 				throw new ArgumentNullException(nameof(version));
 			}
 		
-			var folderName = $"_apptemp_{version.FourComponentString()}";
+			var folderName = string.Format(SetupFileSystemConstants.ProductVersionTempFolderFormat, version.FourComponentString());
 			return Path.Combine(_productFolderPath, folderName);
 		}
 
@@ -182,7 +182,7 @@ namespace zaldeRia.Setup.FileSystem
 		
 		Regex BuildAnyVersionDesktopShortcutPathRegex()
 		{
-			const string anyVersionFolderNameFormat = "app_{0}";
+			const string anyVersionFolderNameFormat = SetupFileSystemConstants.ProductVersionFolderFormat;
 			var pathFormat = Path.Combine(_productFolderPath, anyVersionFolderNameFormat, ExeFileName);
 
 			var escapedPathFormat = Regex.Escape(pathFormat);
@@ -195,7 +195,7 @@ namespace zaldeRia.Setup.FileSystem
 			}
 
 			return new Regex(
-				escapedPathFormat.Replace(escapedFolderFormat, @"app_\d+.\d+.\d+.\d+"),
+				escapedPathFormat.Replace(escapedFolderFormat, SetupFileSystemConstants.ProductVersionFolderFormatRegex),
 				RegexOptions.IgnoreCase | RegexOptions.Compiled);
 		}
 

@@ -13,15 +13,15 @@ namespace zaldeRia.Setup.FileSystem
             var localDataFolderPath =
                 Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create);
 
-            CompanyFolderPath = Path.Combine(localDataFolderPath, "Teldalio");
+            CompanyFolderPath = Path.Combine(localDataFolderPath, SetupFileSystemConstants.CompanyFolderName);
             ProductFamilyFolderPath = Path.Combine(CompanyFolderPath, manifest.ProductFolderName);
             ProductFolderPath = Path.Combine(ProductFamilyFolderPath, manifest.ImmutableSimplifiedBrokerNameHash);
             UserDesktopFolderPath = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory, Environment.SpecialFolderOption.Create);
             UserProgramsFolderPath = Environment.GetFolderPath(Environment.SpecialFolder.Programs, Environment.SpecialFolderOption.Create);
 
             EntryPath = GetEntryAssemblyLocation();
-            UninstallPath = Path.Combine(ProductFolderPath, "uninstall.exe");
-            LauncherPath = Path.Combine(ProductFolderPath, "launcher.exe");
+            UninstallPath = Path.Combine(ProductFolderPath, SetupFileSystemConstants.UninstallFileName);
+            LauncherPath = Path.Combine(ProductFolderPath, SetupFileSystemConstants.LauncherFileName);
 
             Service = new SetupFileSystemService();
             FileOperations = new FileOperations(Service);
@@ -54,12 +54,12 @@ namespace zaldeRia.Setup.FileSystem
 
         public static string GetSetupFileName(string immutableSimplifiedApplicationName, string urlPrefix)
         {
-            return $"{immutableSimplifiedApplicationName}-{urlPrefix}-setup.exe".ToLowerInvariant();
+            return string.Format(SetupFileSystemConstants.SetupFileNameFormat, immutableSimplifiedApplicationName, urlPrefix).ToLowerInvariant();
         }
 
         public static string GetSetupVersionFileName(string immutableSimplifiedApplicationName, string urlPrefix)
         {
-            return $"{immutableSimplifiedApplicationName}-{urlPrefix}-setup.exe.version".ToLowerInvariant();
+            return string.Format(SetupFileSystemConstants.SetupVersionFileNameFormat, immutableSimplifiedApplicationName, urlPrefix).ToLowerInvariant();
         }
     }
 }

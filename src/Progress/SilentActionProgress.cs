@@ -21,7 +21,7 @@ namespace zaldeRia.Setup.Progress
             _outWriter = outWriter;
             _cancellationToken = cancellationToken;
 
-            SendMessage("ACTION_START", actionTitle, _totalTicks);
+            SendMessage(SilentSetupConstants.ActionStart, actionTitle, _totalTicks);
         }
 
         public void StepWithIncrement(int incrementTicks)
@@ -41,7 +41,7 @@ namespace zaldeRia.Setup.Progress
 
                 var stepTitle = _stepTitleFormatter?.Invoke(_currentTicks, _totalTicks) ?? string.Empty;
 
-                SendMessage("ACTION_STEP", stepTitle, incrementStepBy);
+                SendMessage(SilentSetupConstants.ActionStep, stepTitle, incrementStepBy);
             }
         }
 
@@ -63,7 +63,7 @@ namespace zaldeRia.Setup.Progress
 
             foreach (var arg in args)
             {
-                line.Append('|');
+                line.Append(SilentSetupConstants.ActionMessageSeparator);
                 line.Append(arg);
             }
 
@@ -74,7 +74,7 @@ namespace zaldeRia.Setup.Progress
         {
             _cancellationToken.ThrowIfCancellationRequested();
 
-            SendMessage("ACTION_END");
+            SendMessage(SilentSetupConstants.ActionEnd);
         }
     }
 }

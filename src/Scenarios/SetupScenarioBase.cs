@@ -62,7 +62,7 @@ namespace zaldeRia.Setup.Scenarios
 			string progressTitle = (previouslyInstalledVersion == null) ? string.Format(SetupStrings.Action_DownloadingWithVersion, (object)twoComponentString) : string.Format(SetupStrings.Action_DownloadingUpdateWithVersion, (object)twoComponentString);
 			string alternativeSourceFolderPath = (previouslyInstalledVersion != null) ? ProductFolderManager.GetFolderPath(previouslyInstalledVersion) : null;
 			bool is64BitOperatingSystem = Environment.Is64BitOperatingSystem;
-			string text = is64BitOperatingSystem ? "x64" : "x86";
+			string text = is64BitOperatingSystem ? SetupFileSystemConstants.X64 : SetupFileSystemConstants.X86;
 			var needDownloadRuntimesAndFxDependent = !is64BitOperatingSystem || !IsDotnetInstalled();
 			var dotnetInfoPath = Path.Combine(ProductFolderManager.ProductFolderPath, "dotnet.txt");
 			if (File.Exists(dotnetInfoPath))
@@ -71,20 +71,20 @@ namespace zaldeRia.Setup.Scenarios
 				needDownloadRuntimesAndFxDependent = (dotnetContent == "64" || dotnetContent == "86");
 				if (dotnetContent == "86")
 				{
-					text = "x86";
+					text = SetupFileSystemConstants.X86;
 				}
 				if (dotnetContent == "64" && !is64BitOperatingSystem)
 				{
-					text = "x86";
+					text = SetupFileSystemConstants.X86;
 				}
 			}
 			if (needDownloadRuntimesAndFxDependent)
 			{
-				if (text == "x64" && Context.Manifest.SourceX64.Size == 0)
+				if (text == SetupFileSystemConstants.X64 && Context.Manifest.SourceX64.Size == 0)
 				{
 					needDownloadRuntimesAndFxDependent = false;
 				}
-				else if (text == "x86" && Context.Manifest.SourceX86.Size == 0)
+				else if (text == SetupFileSystemConstants.X86 && Context.Manifest.SourceX86.Size == 0)
 				{
 					needDownloadRuntimesAndFxDependent = false;
 				}
@@ -93,11 +93,11 @@ namespace zaldeRia.Setup.Scenarios
 			string[] array = null;
 			if (needDownloadRuntimesAndFxDependent)
 			{
-				totalTicks = ((text == "x64") ? Context.Manifest.SourceX64.Size : Context.Manifest.SourceX86.Size);
+				totalTicks = ((text == SetupFileSystemConstants.X64) ? Context.Manifest.SourceX64.Size : Context.Manifest.SourceX86.Size);
 				array = new string[2]
 				{
-					"uninstall.exe",
-					"launcher.exe"
+					SetupFileSystemConstants.UninstallFileName,
+					SetupFileSystemConstants.LauncherFileName
 				};
 				foreach (ManifestEntry item in Context.Manifest.Entries.Where((ManifestEntry e) => e.Targets.Intersect(array).Any()))
 				{
@@ -209,14 +209,14 @@ namespace zaldeRia.Setup.Scenarios
 		protected void RestoreUninstaller()
 		{
 			Logger.Info("Restoring Uninstaller");
-			var sourceFilePath = Path.Combine(ProductFolderManager.GetFolderPath(_manifestVersion), "uninstall.exe");
+			var sourceFilePath = Path.Combine(ProductFolderManager.GetFolderPath(_manifestVersion), SetupFileSystemConstants.UninstallFileName);
 			Context.FileSystem.Service.MoveFile(sourceFilePath, Context.FileSystem.UninstallPath, overwrite: true, throwOnError: false);
 		}
 
 		protected void RestoreLauncher()
 		{
 			Logger.Info("Restoring Launcher");
-			var sourceFilePath = Path.Combine(ProductFolderManager.GetFolderPath(_manifestVersion), "launcher.exe");
+			var sourceFilePath = Path.Combine(ProductFolderManager.GetFolderPath(_manifestVersion), SetupFileSystemConstants.LauncherFileName);
 			Context.FileSystem.Service.MoveFile(sourceFilePath, Context.FileSystem.LauncherPath, overwrite: true, throwOnError: true);
 		}
 
@@ -279,7 +279,7 @@ namespace zaldeRia.Setup.Scenarios
 		{
 			var folderPath = ProductFolderManager.GetFolderPath(_manifestVersion);
 			Context.UninstallSection.DisplayVersion = _manifestVersion;
-			Context.UninstallSection.DisplayIcon = Path.Combine(folderPath, "icon.ico");
+			Context.UninstallSection.DisplayIcon = Path.Combine(folderPath, SetupFileSystemConstants.IconFile);
 			Context.UninstallSection.ExeFilePath = ProductFolderManager.ExeFilePath;
 			Context.UninstallSection.LauncherFilePath = ProductFolderManager.LauncherFilePath;
 			Context.UninstallSection.DisplayName = _manifest.ProductName + " " + _manifestVersion.ToString(3);
@@ -415,7 +415,7 @@ namespace zaldeRia.Setup.Scenarios
 		protected void SafeCreateDefaultShortcut(string folderPath)
 		{
 			var text = string.Concat(_manifest.ProductName.Split(Path.GetInvalidFileNameChars()));
-			var text2 = Path.Combine(folderPath, text + ".lnk");
+			var text2 = Path.Combine(folderPath, text + SetupFileSystemConstants.LnkExtension);
 			if (!Context.FileSystem.Service.ExistsFile(text2) && TryFindExistShortcut(folderPath, out var shortcutPath) && shortcutPath != null)
 			{
 				try
@@ -444,8 +444,8 @@ namespace zaldeRia.Setup.Scenarios
 		{
 			var oldName = string.Concat(_manifest.ProductName.Split(Path.GetInvalidFileNameChars()));
 			var text2 = oldName.Replace("cTrader Admin", "zaldeRia");
-			var text3 = Path.Combine(folderPath, oldName + ".lnk");
-			var text4 = Path.Combine(folderPath, text2 + ".lnk");
+			var text3 = Path.Combine(folderPath, oldName + SetupFileSystemConstants.LnkExtension);
+			var text4 = Path.Combine(folderPath, text2 + SetupFileSystemConstants.LnkExtension);
 			if (Context.FileSystem.Service.ExistsFile(text4) && TryFindExistShortcut(folderPath, out var shortcutPath) && shortcutPath != null)
 			{
 				try

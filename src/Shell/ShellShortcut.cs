@@ -46,7 +46,7 @@ namespace zaldeRia.Setup.Shell
 
         public void Load(string path)
         {
-            _shellLink.Load(path, 0);
+            _shellLink.Load(path, SafeNativeCompoundFileConstants.STGM_READ);
 
             _target = GetTarget();
             _workingDirectory = GetWorkingDirectory();

@@ -43,7 +43,7 @@ namespace zaldeRia.Setup.Shell
 
         private bool IsShortcutFileExists(string path)
         {
-            return _fileSystemService.ExistsFile(path) && string.Equals(Path.GetExtension(path), ".lnk", StringComparison.OrdinalIgnoreCase);
+            return _fileSystemService.ExistsFile(path) && string.Equals(Path.GetExtension(path), SetupFileSystemConstants.LnkExtension, StringComparison.OrdinalIgnoreCase);
         }
     }
 }

@@ -194,7 +194,7 @@ public class TaskBarShortcut
                     {
                         if (string.IsNullOrWhiteSpace(installationInfo.LauncherFilePath) || !shortcut.Target.Equals(installationInfo.LauncherFilePath))
                         {
-                            if (!shortcut.Target.EndsWith("\\launcher.exe"))
+                            if (!shortcut.Target.EndsWith("\\" + SetupFileSystemConstants.LauncherFileName))
                                 continue;
                         }
                     }

@@ -4,6 +4,7 @@ using zaldeRia.Setup.Diagnostic;
 using zaldeRia.Setup.Errors;
 using zaldeRia.Setup.Metadata;
 using zaldeRia.Setup.Progress;
+using zaldeRia.Setup.FileSystem;
 
 namespace zaldeRia.Setup.Web
 {
@@ -107,7 +108,7 @@ namespace zaldeRia.Setup.Web
         {
             Interlocked.Increment(ref _currentAttempt);
 
-            var manifestEntry = _platform == "x64" ? manifest.SourceX64 : manifest.SourceX86;
+            var manifestEntry = _platform == SetupFileSystemConstants.X64 ? manifest.SourceX64 : manifest.SourceX86;
 
             _logger.Info($"Attempt #{_currentAttempt} to download Runtime Files from: {manifestEntry.RelativeUri}.");
 

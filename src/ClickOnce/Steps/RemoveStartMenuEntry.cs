@@ -73,7 +73,7 @@ namespace zaldeRia.Setup.ClickOnce.Steps
             }
 
             // Example: Programs\Suite\Tool.appref-ms is reported as Programs\Suite\Tool.lnk.
-            ClickOnceShortcuts = new ClickOnceShortcuts(removedShortcutPaths.Select(str => str.Replace(".appref-ms", ".lnk")).ToArray(),
+            ClickOnceShortcuts = new ClickOnceShortcuts(removedShortcutPaths.Select(str => str.Replace(".appref-ms", SetupFileSystemConstants.LnkExtension)).ToArray(),
                 wasUnpinned);
 
             // Null names become empty, and Path.Combine then returns the parent unchanged. With no
