@@ -59,10 +59,10 @@ namespace zaldeRia.Setup.Scenarios
 			var folderPath = ProductFolderManager.GetFolderPath(_manifestVersion);
 			var tempFolderPath = ProductFolderManager.GetTempFolderPath(_manifestVersion);
 			string twoComponentString = _manifestVersion.TwoComponentString();
-			string progressTitle = (previouslyInstalledVersion == null) ? string.Format(SetupStrings.Action_DownloadingWithVersion, (object)twoComponentString) : string.Format(SetupStrings.Action_DownloadingUpdateWithVersion, (object)twoComponentString);
+			string progressTitle = (previouslyInstalledVersion == null) ? string.Format(SetupStrings.Action_DownloadingWithVersion, twoComponentString) : string.Format(SetupStrings.Action_DownloadingUpdateWithVersion, twoComponentString);
 			string alternativeSourceFolderPath = (previouslyInstalledVersion != null) ? ProductFolderManager.GetFolderPath(previouslyInstalledVersion) : null;
 			bool is64BitOperatingSystem = Environment.Is64BitOperatingSystem;
-			string text = is64BitOperatingSystem ? SetupFileSystemConstants.X64 : SetupFileSystemConstants.X86;
+			string platform = is64BitOperatingSystem ? SetupFileSystemConstants.X64 : SetupFileSystemConstants.X86;
 			var needDownloadRuntimesAndFxDependent = !is64BitOperatingSystem || !IsDotnetInstalled();
 			var dotnetInfoPath = Path.Combine(ProductFolderManager.ProductFolderPath, "dotnet.txt");
 			if (File.Exists(dotnetInfoPath))
@@ -71,37 +71,37 @@ namespace zaldeRia.Setup.Scenarios
 				needDownloadRuntimesAndFxDependent = (dotnetContent == "64" || dotnetContent == "86");
 				if (dotnetContent == "86")
 				{
-					text = SetupFileSystemConstants.X86;
+					platform = SetupFileSystemConstants.X86;
 				}
 				if (dotnetContent == "64" && !is64BitOperatingSystem)
 				{
-					text = SetupFileSystemConstants.X86;
+					platform = SetupFileSystemConstants.X86;
 				}
 			}
 			if (needDownloadRuntimesAndFxDependent)
 			{
-				if (text == SetupFileSystemConstants.X64 && Context.Manifest.SourceX64.Size == 0)
+				if (platform == SetupFileSystemConstants.X64 && Context.Manifest.SourceX64.Size == 0)
 				{
 					needDownloadRuntimesAndFxDependent = false;
 				}
-				else if (text == SetupFileSystemConstants.X86 && Context.Manifest.SourceX86.Size == 0)
+				else if (platform == SetupFileSystemConstants.X86 && Context.Manifest.SourceX86.Size == 0)
 				{
 					needDownloadRuntimesAndFxDependent = false;
 				}
 			}
 			int totalTicks;
-			string[] array = null;
+			string[] downloadTargets = null;
 			if (needDownloadRuntimesAndFxDependent)
 			{
-				totalTicks = ((text == SetupFileSystemConstants.X64) ? Context.Manifest.SourceX64.Size : Context.Manifest.SourceX86.Size);
-				array = new string[2]
+				totalTicks = platform == SetupFileSystemConstants.X64 ? Context.Manifest.SourceX64.Size : Context.Manifest.SourceX86.Size;
+				downloadTargets = new[]
 				{
 					SetupFileSystemConstants.UninstallFileName,
 					SetupFileSystemConstants.LauncherFileName
 				};
-				foreach (ManifestEntry item in Context.Manifest.Entries.Where((ManifestEntry e) => e.Targets.Intersect(array).Any()))
+				foreach (var entry in Context.Manifest.Entries.Where(e => e.Targets.Intersect(downloadTargets).Any()))
 				{
-					totalTicks = checked(totalTicks + item.Size);
+					totalTicks = checked(totalTicks + entry.Size);
 				}
 			}
 			else
@@ -110,10 +110,10 @@ namespace zaldeRia.Setup.Scenarios
 			}
 			using (var progress = Engine.CreateProgress(progressTitle, FormatProgressStepTitle, totalTicks))
 			{
-				DownloadAndInstallManifestEntries(tempFolderPath, folderPath, alternativeSourceFolderPath, array, progress);
+				DownloadAndInstallManifestEntries(tempFolderPath, folderPath, alternativeSourceFolderPath, downloadTargets, progress);
 				if (needDownloadRuntimesAndFxDependent)
 				{
-					DownloadRuntimeFiles(tempFolderPath, folderPath, text, progress);
+					DownloadRuntimeFiles(tempFolderPath, folderPath, platform, progress);
 				}
 				progress.CompleteIfNeeded();
 			}
@@ -130,17 +130,14 @@ namespace zaldeRia.Setup.Scenarios
 				process.StartInfo.RedirectStandardOutput = true;
 				process.StartInfo.CreateNoWindow = true;
 				process.Start();
-				IEnumerable<string> enumerable = from x in process.StandardOutput.ReadToEnd().TrimEnd(new char[0]).Split(new string[1]
-				{
-					Environment.NewLine
-				}, StringSplitOptions.RemoveEmptyEntries)
+				IEnumerable<string> desktopRuntimes = from x in process.StandardOutput.ReadToEnd().TrimEnd().Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries)
 					where x.StartsWith("Microsoft.WindowsDesktop.App ")
 					select x;
 				process.WaitForExit();
 				var version = new Version(6, 0);
-				foreach (string item in enumerable)
+				foreach (string desktopRuntime in desktopRuntimes)
 				{
-					if (Version.TryParse(item.Split(' ')[1], out Version result) && result.Major == version.Major)
+					if (Version.TryParse(desktopRuntime.Split(' ')[1], out Version runtimeVersion) && runtimeVersion.Major == version.Major)
 					{
 						return true;
 					}
@@ -170,8 +167,8 @@ namespace zaldeRia.Setup.Scenarios
 		private void DownloadRuntimeFiles(string tempVersionFolder, string newVersionFolder, string platform, IActionProgress progress)
 		{
 			Logger.Info("Started DownloadRuntimeFiles");
-			IRuntimeWebClient productWebClient = Context.CreateRuntimeWebClient(tempVersionFolder, platform, Engine.CancellationToken);
-			productWebClient.Download(Context.Manifest, progress);
+			IRuntimeWebClient runtimeWebClient = Context.CreateRuntimeWebClient(tempVersionFolder, platform, Engine.CancellationToken);
+			runtimeWebClient.Download(Context.Manifest, progress);
 			if (!Context.FileSystem.FileOperations.TryToMoveFolder(tempVersionFolder, newVersionFolder))
 			{
 				Context.FileSystem.FileOperations.CopyFolder(tempVersionFolder, newVersionFolder);
@@ -194,16 +191,12 @@ namespace zaldeRia.Setup.Scenarios
 
 		private static string FormatProgressStepTitle(int currentTicks, int totalTicks)
 		{
-			return string.Format(CultureInfo.InvariantCulture, SetupStrings.Action_Downloading_Format, new object[2]
-			{
-				BytesToMb(currentTicks),
-				BytesToMb(totalTicks)
-			});
+			return string.Format(CultureInfo.InvariantCulture, SetupStrings.Action_Downloading_Format, BytesToMb(currentTicks), BytesToMb(totalTicks));
 		}
 
 		private static double BytesToMb(int bytes)
 		{
-			return (double)bytes / 1024.0 / 1024.0;
+			return bytes / 1024.0 / 1024.0;
 		}
 
 		protected void RestoreUninstaller()
@@ -227,8 +220,7 @@ namespace zaldeRia.Setup.Scenarios
 				orderby version
 				select version).ToArray();
 			Process[] currentApplicationProcesses = Process.GetProcessesByName(Context.Manifest.ImmutableSimplifiedApplicationName);
-			Version[] array = versions;
-			foreach (var previousVersion in array)
+			foreach (var previousVersion in versions)
 			{
 				var folderPath = ProductFolderManager.GetFolderPath(previousVersion);
 				var isPreviousVersionRunning = currentApplicationProcesses.Any(delegate(Process p)
@@ -260,9 +252,9 @@ namespace zaldeRia.Setup.Scenarios
 				process.Dispose();
 			}
 
-			foreach (var previousVersion2 in ProductFolderManager.GetExistingVersionsTemp().ToArray())
+			foreach (var tempVersion in ProductFolderManager.GetExistingVersionsTemp())
 			{
-				ProductFolderManager.RemoveVersionTemp(previousVersion2, throwOnError: false);
+				ProductFolderManager.RemoveVersionTemp(tempVersion, throwOnError: false);
 			}
 		}
 
@@ -313,7 +305,7 @@ namespace zaldeRia.Setup.Scenarios
 				RunApplication();
 				return;
 			}
-			Engine.EnableLaunch(SetupStrings.Launch_Finish, customRunDescription ?? string.Format(SetupStrings.Launch_Finish_Description, Context.Manifest.ProductName), new Action(RunApplication));
+			Engine.EnableLaunch(SetupStrings.Launch_Finish, customRunDescription ?? string.Format(SetupStrings.Launch_Finish_Description, Context.Manifest.ProductName), RunApplication);
 		}
 
 		protected ComponentInstallationResult DownloadAndInstallWebView2IfNeeded(IActionProgress progress)
@@ -349,12 +341,12 @@ namespace zaldeRia.Setup.Scenarios
 		private bool TryFindExistShortcut(string folderPath, out string shortcutPath)
 		{
 			var shellShortcutLoader = new ShellShortcutLoader(Context.FileSystem.Service);
-			foreach (string item in Context.FileSystem.Service.EnumerateFiles(folderPath, "*.lnk", SearchOption.TopDirectoryOnly))
+			foreach (string filePath in Context.FileSystem.Service.EnumerateFiles(folderPath, "*.lnk", SearchOption.TopDirectoryOnly))
 			{
-				IShellShortcut shellShortcut = shellShortcutLoader.Load(item);
+				IShellShortcut shellShortcut = shellShortcutLoader.Load(filePath);
 				if (shellShortcut != null && shellShortcut.Target.Equals(ProductFolderManager.LauncherFilePath, StringComparison.InvariantCultureIgnoreCase) && string.IsNullOrWhiteSpace(shellShortcut.Arguments))
 				{
-					shortcutPath = item;
+					shortcutPath = filePath;
 					return true;
 				}
 			}
@@ -368,27 +360,27 @@ namespace zaldeRia.Setup.Scenarios
 			try
 			{
 				var shellShortcutLoader = new ShellShortcutLoader(Context.FileSystem.Service);
-				foreach (string item2 in Context.FileSystem.Service.SafeEnumerateAllFilesIncludeSubfolders(folderPath, "*.lnk"))
+				foreach (string shortcutPath in Context.FileSystem.Service.SafeEnumerateAllFilesIncludeSubfolders(folderPath, "*.lnk"))
 				{
 					try
 					{
-						IShellShortcut shellShortcut = shellShortcutLoader.Load(item2);
+						IShellShortcut shellShortcut = shellShortcutLoader.Load(shortcutPath);
 						if (shellShortcut != null && (ProductFolderManager.AnyVersionDesktopShortcutPathRegex.IsMatch(shellShortcut.Target) || ProductFolderManager.LauncherFilePath.Equals(shellShortcut.Target)))
 						{
-							Context.FileSystem.Service.DeleteFile(item2, throwOnError: true);
-							toReturn.Add(item2);
-							ShellMethods.TryNotifyFileDeleted(item2);
+							Context.FileSystem.Service.DeleteFile(shortcutPath, throwOnError: true);
+							toReturn.Add(shortcutPath);
+							ShellMethods.TryNotifyFileDeleted(shortcutPath);
 						}
 					}
 					catch (Exception ex)
 					{
-						Logger.Warn(ex, "Could not delete shortcut by path \"" + item2 + "\"");
+						Logger.Warn(ex, "Could not delete shortcut by path \"" + shortcutPath + "\"");
 					}
 				}
 			}
-			catch (Exception ex2)
+			catch (Exception ex)
 			{
-				Logger.Warn(ex2, "Could not delete shortcuts based on path regex");
+				Logger.Warn(ex, "Could not delete shortcuts based on path regex");
 			}
 			return toReturn.ToArray();
 		}
@@ -414,61 +406,61 @@ namespace zaldeRia.Setup.Scenarios
 
 		protected void SafeCreateDefaultShortcut(string folderPath)
 		{
-			var text = string.Concat(_manifest.ProductName.Split(Path.GetInvalidFileNameChars()));
-			var text2 = Path.Combine(folderPath, text + SetupFileSystemConstants.LnkExtension);
-			if (!Context.FileSystem.Service.ExistsFile(text2) && TryFindExistShortcut(folderPath, out var shortcutPath) && shortcutPath != null)
+			var shortcutName = string.Concat(_manifest.ProductName.Split(Path.GetInvalidFileNameChars()));
+			var shortcutPath = Path.Combine(folderPath, shortcutName + SetupFileSystemConstants.LnkExtension);
+			if (!Context.FileSystem.Service.ExistsFile(shortcutPath) && TryFindExistShortcut(folderPath, out var existingShortcutPath) && existingShortcutPath != null)
 			{
 				try
 				{
-					Context.FileSystem.Service.MoveFile(shortcutPath, text2, overwrite: false, throwOnError: true);
-					ShellMethods.TryNotifyFileDeleted(shortcutPath);
-					ShellMethods.TryNotifyFileCreated(text2);
+					Context.FileSystem.Service.MoveFile(existingShortcutPath, shortcutPath, overwrite: false, throwOnError: true);
+					ShellMethods.TryNotifyFileDeleted(existingShortcutPath);
+					ShellMethods.TryNotifyFileCreated(shortcutPath);
 				}
 				catch
 				{
 				}
 				return;
 			}
-			if (Context.FileSystem.Service.ExistsFile(text2))
+			if (Context.FileSystem.Service.ExistsFile(shortcutPath))
 			{
-				Context.FileSystem.Service.DeleteFile(text2, throwOnError: false);
+				Context.FileSystem.Service.DeleteFile(shortcutPath, throwOnError: false);
 			}
-			new ShellLinkBuilder(text2, ProductFolderManager.LauncherFilePath)
+			new ShellLinkBuilder(shortcutPath, ProductFolderManager.LauncherFilePath)
 			{
 				WorkingDirectory = Context.FileSystem.ProductFolderPath
 			}.SafeSave();
-			ShellMethods.TryNotifyFileCreated(text2);
+			ShellMethods.TryNotifyFileCreated(shortcutPath);
 		}
 
 		protected void SafeRenameExistingLegacyShortcut(string folderPath)
 		{
-			var oldName = string.Concat(_manifest.ProductName.Split(Path.GetInvalidFileNameChars()));
-			var text2 = oldName.Replace("cTrader Admin", "zaldeRia");
-			var text3 = Path.Combine(folderPath, oldName + SetupFileSystemConstants.LnkExtension);
-			var text4 = Path.Combine(folderPath, text2 + SetupFileSystemConstants.LnkExtension);
-			if (Context.FileSystem.Service.ExistsFile(text4) && TryFindExistShortcut(folderPath, out var shortcutPath) && shortcutPath != null)
+			var shortcutName = string.Concat(_manifest.ProductName.Split(Path.GetInvalidFileNameChars()));
+			var legacyShortcutName = shortcutName.Replace("cTrader Admin", "zaldeRia");
+			var shortcutPath = Path.Combine(folderPath, shortcutName + SetupFileSystemConstants.LnkExtension);
+			var legacyShortcutPath = Path.Combine(folderPath, legacyShortcutName + SetupFileSystemConstants.LnkExtension);
+			if (Context.FileSystem.Service.ExistsFile(legacyShortcutPath) && TryFindExistShortcut(folderPath, out var existingShortcutPath) && existingShortcutPath != null)
 			{
 				try
 				{
-					Context.FileSystem.Service.MoveFile(shortcutPath, text3, overwrite: false, throwOnError: true);
-					ShellMethods.TryNotifyFileDeleted(shortcutPath);
-					ShellMethods.TryNotifyFileCreated(text3);
+					Context.FileSystem.Service.MoveFile(existingShortcutPath, shortcutPath, overwrite: false, throwOnError: true);
+					ShellMethods.TryNotifyFileDeleted(existingShortcutPath);
+					ShellMethods.TryNotifyFileCreated(shortcutPath);
 				}
 				catch
 				{
 				}
 				return;
 			}
-			if (Context.FileSystem.Service.ExistsFile(text4))
+			if (Context.FileSystem.Service.ExistsFile(legacyShortcutPath))
 			{
-				Context.FileSystem.Service.DeleteFile(text4, throwOnError: false);
-				ShellMethods.TryNotifyFileDeleted(text4);
+				Context.FileSystem.Service.DeleteFile(legacyShortcutPath, throwOnError: false);
+				ShellMethods.TryNotifyFileDeleted(legacyShortcutPath);
 			}
-			new ShellLinkBuilder(text3, ProductFolderManager.LauncherFilePath)
+			new ShellLinkBuilder(shortcutPath, ProductFolderManager.LauncherFilePath)
 			{
 				WorkingDirectory = Context.FileSystem.ProductFolderPath
 			}.SafeSave();
-			ShellMethods.TryNotifyFileCreated(text3);
+			ShellMethods.TryNotifyFileCreated(shortcutPath);
 		}
 
 		private void RunApplication()
