@@ -93,7 +93,7 @@ namespace zaldeRia.Setup.FileSystem
 			}
 
 			return Directory.EnumerateDirectories(_productFolderPath, SetupFileSystemConstants.ProductVersionTempFolderSearchPattern, SearchOption.TopDirectoryOnly)
-				.Select(p => ParseVersionFromFolderPath(p, SetupFileSystemConstants.ProductVersionTempFolderPrefix)).Where(v => v != null).Select(v => v)
+				.Select(p => ParseVersionFromFolderPath(p, SetupFileSystemConstants.ProductVersionTempFolderPrefix)).Where(v => v != null)
 				.OrderBy(v => v).ToArray();
 		}
 

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Reflection;
-using zaldeRia.Setup.FileSystem;
 using zaldeRia.Setup.Metadata;
 
 namespace zaldeRia.Setup.FileSystem

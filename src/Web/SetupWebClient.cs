@@ -153,12 +153,12 @@ namespace zaldeRia.Setup.Web
                 _fileSystemService.CreateFolder(targetDirectoryPath);
             }
 
-            using (var downloadTask = task.Result.NotNull("downloadTask.Result == null"))
+            using (var downloadStream = task.Result.NotNull("downloadTask.Result == null"))
             using (var fileStream = _fileSystemService.CreateFile(targetFile))
             {
                 var buffer = new byte[81920];
                 int bytesRead;
-                while ((bytesRead = downloadTask.Read(buffer, 0, buffer.Length)) != 0)
+                while ((bytesRead = downloadStream.Read(buffer, 0, buffer.Length)) != 0)
                 {
                     fileStream.Write(buffer, 0, bytesRead);
 

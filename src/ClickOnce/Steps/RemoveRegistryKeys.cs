@@ -46,7 +46,7 @@ namespace zaldeRia.Setup.ClickOnce.Steps
         /// </summary>
         private static void RemoveStateManagerVisibility(string assemblyName)
         {
-            using (var stateManagerVisibility = Microsoft.Win32.Registry.CurrentUser.OpenSubKey($@"{ClickOnceRegistry.VisibilityRegistryPath}", true))
+            using (var stateManagerVisibility = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(ClickOnceRegistry.VisibilityRegistryPath, true))
             {
                 if (stateManagerVisibility == null)
                     return;
@@ -60,7 +60,7 @@ namespace zaldeRia.Setup.ClickOnce.Steps
         /// </summary>
         private static void RemoveStateManagerFamilies(string assemblyName)
         {
-            using (var stateManagerFamilies = Microsoft.Win32.Registry.CurrentUser.OpenSubKey($@"{ClickOnceRegistry.FamiliesRegistryPath}", true))
+            using (var stateManagerFamilies = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(ClickOnceRegistry.FamiliesRegistryPath, true))
             {
                 if (stateManagerFamilies == null)
                     return;
@@ -74,7 +74,7 @@ namespace zaldeRia.Setup.ClickOnce.Steps
         /// </summary>
         private static void RemoveStateManagerApplications(string assemblyName)
         {
-            using (var stateManagerApplications = Microsoft.Win32.Registry.CurrentUser.OpenSubKey($@"{ClickOnceRegistry.ApplicationsRegistryPath}", true))
+            using (var stateManagerApplications = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(ClickOnceRegistry.ApplicationsRegistryPath, true))
             {
                 if (stateManagerApplications == null)
                     return;
@@ -89,7 +89,7 @@ namespace zaldeRia.Setup.ClickOnce.Steps
         /// </summary>
         private static void RemovePackageMetadata(string assemblyName)
         {
-            using (var packageMetadata = Microsoft.Win32.Registry.CurrentUser.OpenSubKey($@"{ClickOnceRegistry.PackageMetadataRegistryPath}", true))
+            using (var packageMetadata = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(ClickOnceRegistry.PackageMetadataRegistryPath, true))
             {
                 if (packageMetadata == null)
                     return;
@@ -135,12 +135,12 @@ namespace zaldeRia.Setup.ClickOnce.Steps
 
         private void RemoveMarksAndComponents(string assemblyName)
         {
-            using (var markRegistryPath = Microsoft.Win32.Registry.CurrentUser.OpenSubKey($@"{ClickOnceRegistry.MarksRegistryPath}", true))
-            using (var componentRegistryPath = Microsoft.Win32.Registry.CurrentUser.OpenSubKey($@"{ClickOnceRegistry.ComponentsRegistryPath}", true))
+            using (var marksKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(ClickOnceRegistry.MarksRegistryPath, true))
+            using (var componentsKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(ClickOnceRegistry.ComponentsRegistryPath, true))
             {
                 // Both the Marks key and the Components key are required. If either one is
                 // missing, no mark is removed.
-                if (markRegistryPath == null || componentRegistryPath == null)
+                if (marksKey == null || componentsKey == null)
                     return;
 
                 //Find root marks
@@ -154,7 +154,7 @@ namespace zaldeRia.Setup.ClickOnce.Steps
 
                         if (dependedMark.Implications.Count > 0)
                         {
-                            using (var key = markRegistryPath.OpenSubKey(dependedMark.Key, true))
+                            using (var key = marksKey.OpenSubKey(dependedMark.Key, true))
                             {
                                 if (key == null)
                                     continue;
@@ -167,13 +167,13 @@ namespace zaldeRia.Setup.ClickOnce.Steps
                             }
                         }
 
-                        markRegistryPath.DeleteSubKeyTree(dependedMark.Key);
-                        componentRegistryPath.DeleteSubKeyTree(dependedMark.Key);
+                        marksKey.DeleteSubKeyTree(dependedMark.Key);
+                        componentsKey.DeleteSubKeyTree(dependedMark.Key);
                     }
 
                     // The root mark is deleted after its dependants have been handled.
-                    markRegistryPath.DeleteSubKeyTree(rootMark.Key);
-                    componentRegistryPath.DeleteSubKeyTree(rootMark.Key);
+                    marksKey.DeleteSubKeyTree(rootMark.Key);
+                    componentsKey.DeleteSubKeyTree(rootMark.Key);
                 }
             }
         }
