@@ -6,6 +6,6 @@ namespace zaldeRia.Setup.Progress
     {
         void StepWithIncrement(int incrementTicks);
         void CompleteIfNeeded();
-        void SetIntermediate(bool isIntermediate);
+        void SetIndeterminate(bool isIndeterminate);
     }
 }

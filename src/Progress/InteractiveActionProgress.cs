@@ -14,7 +14,7 @@ namespace zaldeRia.Setup.Progress
         private static readonly ISetupLogger _logger = SetupLoggerFactory.GetClassLogger("InteractiveActionProgress");
         private readonly int _totalTicks;
         private int _currentTicks;
-        private bool _isIntermediate;
+        private bool _isIndeterminate;
 
         public InteractiveActionProgress(string actionTitle, int totalTicks, StepTitleFormatter stepTitleFormatter,
             ISetupViewModelDispatcher dispatcher,
@@ -62,10 +62,10 @@ namespace zaldeRia.Setup.Progress
             }
         }
 
-        public void SetIntermediate(bool isIntermediate)
+        public void SetIndeterminate(bool isIndeterminate)
         {
-            _isIntermediate = isIntermediate;
-            _dispatcher.ExecuteAsync(vm => vm.SetIsIntermediate(_isIntermediate));
+            _isIndeterminate = isIndeterminate;
+            _dispatcher.ExecuteAsync(vm => vm.SetIsIndeterminate(_isIndeterminate));
         }
 
         public void Dispose()

@@ -53,7 +53,7 @@ namespace zaldeRia.Setup.Progress
             }
         }
 
-        public void SetIntermediate(bool isIntermediate)
+        public void SetIndeterminate(bool isIndeterminate)
         {
         }
 

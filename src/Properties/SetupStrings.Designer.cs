@@ -293,9 +293,9 @@ namespace zaldeRia.Setup.Properties {
         /// <summary>
         ///   Looks up a localized string similar to To use this feature you need {0}&quot;.
         /// </summary>
-        public static string InstallingViewView2 {
+        public static string InstallingWebView2 {
             get {
-                return ResourceManager.GetString("InstallingViewView2", resourceCulture);
+                return ResourceManager.GetString("InstallingWebView2", resourceCulture);
             }
         }
         

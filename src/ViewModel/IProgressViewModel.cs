@@ -21,7 +21,7 @@ namespace zaldeRia.Setup.ViewModel
         void HandleCancelling();
         void HandleResult(SetupError error);
         void Reset();
-        void SetIsIntermediate(bool isIntermediate);
+        void SetIsIndeterminate(bool isIndeterminate);
         void SetProgress(string action, string actionStep, int progressMaximum, int progressValue);
     }
 }

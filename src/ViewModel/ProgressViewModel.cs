@@ -19,7 +19,7 @@ namespace zaldeRia.Setup.ViewModel
         public int ActionProgressMinimum => 0;
         public int ActionProgressMaximum { get; private set; }
         public int ActionProgressValue { get; private set; }
-        public bool IsIntermediate { get; private set; }
+        public bool IsIndeterminate { get; private set; }
         public string ErrorText { get; private set; }
 
         public event Action ProgressChanged;
@@ -48,7 +48,7 @@ namespace zaldeRia.Setup.ViewModel
 
         public void HandleResult(SetupError error)
         {
-            IsIntermediate = false;
+            IsIndeterminate = false;
             if (error == SetupError.None)
             {
                 State = SetupState.Completed;
@@ -72,13 +72,13 @@ namespace zaldeRia.Setup.ViewModel
         {
             State = SetupState.Progress;
             ErrorText = null;
-            IsIntermediate = false;
+            IsIndeterminate = false;
             SetProgress(null, null, 0, 0);
         }
 
-        public void SetIsIntermediate(bool isIntermediate)
+        public void SetIsIndeterminate(bool isIndeterminate)
         {
-            IsIntermediate = isIntermediate;
+            IsIndeterminate = isIndeterminate;
             Changed();
         }
 

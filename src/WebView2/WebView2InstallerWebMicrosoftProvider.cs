@@ -26,7 +26,7 @@ namespace zaldeRia.Setup.WebView2
 
             _logger.Info($"{nameof(GetInstallerPath)}. Downloading '{url}' to '{_installerPath}'.");
 
-            actionProgress.SetIntermediate(true);
+            actionProgress.SetIndeterminate(true);
             using (var httpClient = new HttpClient())
             using (var response = httpClient.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, cancellationToken).Result)
             {
@@ -45,7 +45,7 @@ namespace zaldeRia.Setup.WebView2
                     }
                 }
             }
-            actionProgress.SetIntermediate(false);
+            actionProgress.SetIndeterminate(false);
 
             _logger.Info($"{nameof(GetInstallerPath)}. Downloaded '{_installerPath}'.");
 
