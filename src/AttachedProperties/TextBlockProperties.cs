@@ -47,7 +47,7 @@ namespace zaldeRia.Setup.AttachedProperties
                 // Example: "Read {0} or {1}" splits into "Read ", "0", " or " and "1", giving a
                 // run, hyperlink 0, a run and hyperlink 1. Braces are dropped even where they do
                 // not enclose a number.
-                var words = stringFormat.Split(new[] { '{', '}' }, StringSplitOptions.RemoveEmptyEntries).ToArray();
+                var words = stringFormat.Split(new[] { '{', '}' }, StringSplitOptions.RemoveEmptyEntries);
 
                 textBlock.Inlines.Clear();
                 foreach (var word in words)

@@ -8,16 +8,16 @@ namespace zaldeRia.Setup.ClickOnce.Steps
 {
     class RemoveUninstallEntry : IUninstallStep
     {
-        private readonly IUninstallSection _uninstallInfo;
+        private readonly IUninstallSection _uninstallSection;
 
-        public RemoveUninstallEntry(IUninstallSection uninstallInfo)
+        public RemoveUninstallEntry(IUninstallSection uninstallSection)
         {
-            _uninstallInfo = uninstallInfo;
+            _uninstallSection = uninstallSection;
         }
 
         public void Execute()
         {
-            _uninstallInfo.Remove();
+            _uninstallSection.Remove();
         }
     }
 }
